@@ -74,7 +74,7 @@ public class LauncherTests
         Assert.Equal(2, code);
         Assert.Equal("", output);
 
-        string programFiles = CopyOfExe();
+        string programFiles = Directory.CreateTempSubdirectory().FullName;
         string edge = Path.Combine(programFiles, "Microsoft/Edge/Application/msedge.exe");
         Directory.CreateDirectory(Path.GetDirectoryName(edge)!);
         File.Copy(Path.Combine(Stubs, "Microsoft/Edge/Application/msedge.exe"), edge);
