@@ -27,13 +27,6 @@ public class LauncherTests
         return (p.ExitCode, output.Result);
     }
 
-    static string CopyOfExe()
-    {
-        string dir = Directory.CreateTempSubdirectory().FullName;
-        File.Copy(Exe, Path.Combine(dir, "Launcher.exe"));
-        return dir;
-    }
-
     [Fact]
     public void LaunchStartsEdgeInAppModeWithOwnProfile()
     {
@@ -46,8 +39,9 @@ public class LauncherTests
     [Fact]
     public void UrlArgumentBeatsUrlTxtWhichBeatsDefault()
     {
-        string dir = CopyOfExe();
+        string dir = Directory.CreateTempSubdirectory().FullName;
         string exe = Path.Combine(dir, "Launcher.exe");
+        File.Copy(Exe, exe);
         Assert.Equal("SMOKE fallback url=https://game.example/web", Run(exe, null, "--smoke").Output.Trim());
         File.WriteAllText(Path.Combine(dir, "url.txt"), "saved.example/room2\n");
         Assert.Equal("SMOKE fallback url=http://saved.example/room2", Run(exe, null, "--smoke").Output.Trim());
