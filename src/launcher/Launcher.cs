@@ -54,7 +54,7 @@ internal static class Launcher
             Environment.SpecialFolder.LocalApplicationData), "YunquSha", "profile");
         try { Directory.CreateDirectory(userData); } catch { }
 
-        string args2 =
+        string browserArgs =
             "--app=\"" + url + "\"" +
             " --user-data-dir=\"" + userData + "\"" +
             " --window-size=1280,860" +
@@ -65,13 +65,13 @@ internal static class Launcher
         if (smoke)
         {
             Console.WriteLine("SMOKE ok browser=" + browser);
-            Console.WriteLine("SMOKE args=" + args2);
+            Console.WriteLine("SMOKE args=" + browserArgs);
             return 0;
         }
 
         try
         {
-            var psi = new ProcessStartInfo(browser, args2);
+            var psi = new ProcessStartInfo(browser, browserArgs);
             psi.UseShellExecute = false;
             Process.Start(psi);
             return 0;
